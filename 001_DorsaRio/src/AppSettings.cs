@@ -7,4 +7,11 @@ public static class AppSettings
     /// </summary>
     public static string DisableFlagPath =>
         Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "session.lock");
+
+    /// <summary>
+    /// The parents' portal's base address. It comes from the environment
+    /// because the code names no remote address of its own.
+    /// </summary>
+    public static string PortalUrl =>
+        Environment.GetEnvironmentVariable("DORSARIO_PORTAL_URL") ?? "";
 }
