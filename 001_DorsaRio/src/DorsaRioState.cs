@@ -13,7 +13,17 @@ public class DorsaRioState
     public string? DeviceId { get; set; }
     public string? DeviceSecret { get; set; }
 
+    /// <summary>
+    /// SHA-256 of the parent's PIN, set with the assignment; the PIN itself is never kept.
+    /// </summary>
+    public string? PinHash { get; set; }
+
     public bool ManualLock { get; set; }
+
+    /// <summary>
+    /// The parent's rules as the portal sent them; app limits are among them.
+    /// </summary>
+    public List<InstructionRule> Rules { get; set; } = new();
 
     public List<UsageBudgetRule> ScreenTimeRules { get; set; } = new();
 
