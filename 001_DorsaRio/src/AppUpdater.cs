@@ -193,8 +193,8 @@ public static class AppUpdater
         [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID,
         ref WINTRUST_DATA pWVTData);
 
-    /// <summary>Expected signer CN prefix of the publisher (R33.2).</summary>
-    const string ExpectedPublisherCnPrefix = "MIVOTIX";
+    /// <summary>Expected signer CN of the publisher (R33.2).</summary>
+    const string ExpectedPublisherCn = "MIVOTIX";
 
     /// <summary>
     /// Thin wrapper over WinVerifyTrust returning 0 on success. On non-zero the
@@ -212,11 +212,11 @@ public static class AppUpdater
         try
         {
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(file));
-            // Only a prefix match on the simple name; any subject starting with the expected text
-            // passes.
+            // The whole simple name must be the publisher's; a longer name that merely starts with
+            // it belongs to another signer.
             var subject = cert.GetNameInfo(X509NameType.SimpleName, forIssuer: false);
             if (string.IsNullOrEmpty(subject) ||
-                !subject.StartsWith(ExpectedPublisherCnPrefix,
+                !subject.Equals(ExpectedPublisherCn,
                     StringComparison.OrdinalIgnoreCase))
             {
                 log?.Invoke("[AppUpdater][SECURITY] Unexpected signer CN: " + subject);
@@ -283,6 +283,9 @@ public static class AppUpdater
     {
         try
         {
+            // Held open with read-only sharing until msiexec has been started, so no other process
+            // can replace the verified file during the wait below.
+            using var verified = new FileStream(installerPath, FileMode.Open, FileAccess.Read, FileShare.Read);
             // Disarm the Guard for the duration of the update.
             File.WriteAllText(AppSettings.DisableFlagPath, DateTime.Now.ToString());
             // Fixed three-second wait; nothing confirms the Guard actually saw the flag.

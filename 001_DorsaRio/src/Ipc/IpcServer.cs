@@ -112,7 +112,7 @@ public sealed class IpcServer
     }
 
     /// <summary>
-    /// Authenticated users may read, write and open new instances but not change permissions;
+    /// Authenticated users may read and write but neither create instances nor change permissions;
     /// SYSTEM and administrators get full control.
     /// </summary>
     private static NamedPipeServerStream CreateSecuredServer()
@@ -122,7 +122,7 @@ public sealed class IpcServer
         var authenticated = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
         pipeSecurity.AddAccessRule(new PipeAccessRule(
             authenticated,
-            PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.CreateNewInstance
+            PipeAccessRights.ReadData | PipeAccessRights.WriteData
             | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes
             | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes
             | PipeAccessRights.ReadPermissions,
