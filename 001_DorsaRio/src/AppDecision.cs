@@ -1,10 +1,9 @@
 namespace DorsaRio;
 
 /// <summary>
-/// The decision for the application in the foreground (R32). This is the whole of
+/// The decision for the application in the foreground. This is the whole of
 /// the feature: a pure function from active limits and today's per-app usage to an
-/// allow/refuse verdict, so every boundary is proven without a window manager
-/// (R1.12).
+/// allow/refuse verdict, so every boundary is proven without a window manager.
 /// </summary>
 public class AppVerdict
 {
@@ -16,13 +15,13 @@ public class AppVerdict
 
     /// <summary>
     /// Minutes the strictest Daily limit over the foreground application still
-    /// allows today (R32.3, R1.5). Null when nothing bounds it.
+    /// allows today. Null when nothing bounds it.
     /// </summary>
     public int? RemainingMinutes { get; set; }
 
     /// <summary>
-    /// The application the verdict concerns, carried back for the refusal
-    /// (R32.10). Null only in the Allow-with-no-rule case.
+    /// The application the verdict concerns, carried back for the refusal.
+    /// Null only in the Allow-with-no-rule case.
     /// </summary>
     public string? AppId { get; set; }
 }
@@ -30,21 +29,21 @@ public class AppVerdict
 public static class AppDecision
 {
     /// <summary>
-    /// Decides for the application in the foreground (R32.3, R32.4).
+    /// Decides for the application in the foreground.
     ///
     /// <list type="bullet">
     /// <item>no active app limit names it → Allow: unrestricted by construction,
-    ///   not by a table that must list everything (R32.1);</item>
-    /// <item>a Block limit names it → refuse (R32.2);</item>
-    /// <item>a Daily limit's summed budget for it is spent → refuse (R32.3). Zero
-    ///   refuses outright, like a zero budget (R2.4);</item>
+    ///   not by a table that must list everything;</item>
+    /// <item>a Block limit names it → refuse;</item>
+    /// <item>a Daily limit's summed budget for it is spent → refuse. Zero
+    ///   refuses outright, like a zero budget;</item>
     /// <item>a Daily limit over it but unspent → allow, and carry the remainder so
-    ///   the Guard can end the permitted time at the boundary (R1.5).</item>
+    ///   the Guard can end the permitted time at the boundary.</item>
     /// </list>
     ///
     /// Several limits can name one application. The strictest wins: any Block
     /// refuses outright, and of several budgets the least remaining applies.
-    /// Restriction never defers to "just one of our limits" (R4.4).
+    /// Restriction never defers to "just one of our limits".
     /// </summary>
     public static AppVerdict Evaluate(
         IEnumerable<AppLimitRule> rules,
@@ -63,9 +62,9 @@ public static class AppDecision
             if (rule?.Apps != null && rule.Apps.Contains(foregroundAppId))
                 covering.Add(rule);
         }
-        if (covering.Count == 0) return new AppVerdict(); // unlimited (R32.1)
+        if (covering.Count == 0) return new AppVerdict(); // unlimited
 
-        // Any Block refuses outright: the limit forbids the application (R32.2).
+        // Any Block refuses outright: the limit forbids the application.
         foreach (var rule in covering)
         {
             // Block is checked across all covering rules before any budget, so a Block anywhere
@@ -83,7 +82,7 @@ public static class AppDecision
 
         // Only Daily limits remain, and at least one covers this application.
         // Take the strictest budget: the application may be spent, or may still
-        // allow some time (R32.3).
+        // allow some time.
         int? remaining = null;
         foreach (var rule in covering)
         {
@@ -119,7 +118,7 @@ public static class AppDecision
     /// <summary>
     /// The minutes already spent across a limit's own applications only — a game
     /// and a classroom app under one limit draw from that limit and nothing
-    /// else (R32.3). A budget rule counts everything; an app limit counts its
+    /// else. A budget rule counts everything; an app limit counts its
     /// own target set.
     /// </summary>
     static int UsedByRule(AppLimitRule rule, IReadOnlyDictionary<string, int>? usedByApp)

@@ -4,7 +4,7 @@ using System.Text;
 namespace DorsaRio;
 
 /// <summary>
-/// One installed application, as reported to the portal (R12,R31)
+/// One installed application, as reported to the portal.
 /// </summary>
 public class InstalledApp
 {
@@ -17,13 +17,13 @@ public class InstalledApp
 
 /// <summary>
 /// Enumerates installed applications from the Start Menu, the same place a
-/// child's app icons live (R31.1). Shortcut resolution is passed into the scan
+/// child's app icons live. Shortcut resolution is passed into the scan
 /// so the enumeration logic can be exercised without WScript.Shell.
 /// </summary>
 public static class AppInventory
 {
     /// <summary>
-/// Binaries we never report, and never let a window rule target (R31.3). A
+/// Binaries we never report, and never let a window rule target. A
 /// child blocking Explorer or Settings would lock themselves out of the
 /// computer entirely.
 /// </summary>
@@ -42,7 +42,7 @@ static readonly HashSet<string> Protected = new(StringComparer.OrdinalIgnoreCase
 };
 
 /// <summary>
-/// Prefix of the stable AppId for an executable (R31.1); the lowercased file
+/// Prefix of the stable AppId for an executable; the lowercased file
 /// name follows it. Stable across launches because the same executable always
 /// lowercases to the same id.
 /// </summary>
@@ -50,7 +50,7 @@ public const string AppIdPrefix = "win:";
 
 /// <summary>
 /// True when an executable must never appear in the catalogue nor be targeted
-/// by a window rule (R31.3).
+/// by a window rule.
 /// </summary>
 public static bool IsProtected(string executable) => Protected.Contains(executable);
 
@@ -61,7 +61,7 @@ public static string AppIdFor(string executable) => AppIdPrefix + executable.ToL
 
     /// <summary>
 /// Enumerates user-launchable applications by reading every .lnk under the
-/// common and per-user Start Menu folders (R31.1). A .lnk is the only
+/// common and per-user Start Menu folders. A .lnk is the only
 /// honest answer to "what can this child launch": it is exactly the set of
 /// things Windows itself offers, and nothing else.
 /// </summary>
@@ -91,7 +91,7 @@ public static List<InstalledApp> Enumerate()
 
 /// <summary>
 /// Enumerates the executables referenced by the .lnk files under
-/// <paramref name="folders"/> (R31.1). The target of a shortcut is the only
+/// <paramref name="folders"/>. The target of a shortcut is the only
 /// reliable source: a label such as "Google Chrome" is whatever the child sees,
 /// but its AppId is its real executable, so the same installation always maps
 /// to the same id regardless of display name.
@@ -172,8 +172,8 @@ public static string FileNameOf(string path)
 }
 
 /// <summary>
-/// A stable fingerprint of the catalogue for the periodic inventory report
-/// (R31.4). Order-independent: the same set of apps always hashes identically,
+/// A stable fingerprint of the catalogue for the periodic inventory report.
+/// Order-independent: the same set of apps always hashes identically,
 /// so the portal can tell "unchanged" from "changed" without byte-comparing.
 /// </summary>
 public static string Hash(List<InstalledApp> apps)
@@ -196,7 +196,7 @@ public static string Hash(List<InstalledApp> apps)
 /// <summary>
 /// Resolves a .lnk to its target via WScript.Shell (COM). Returns null on any
 /// failure — a broken shortcut or a non-application link is simply not part of
-/// what the child can launch. Windows-only; macOS has no .lnk (R1.12).
+/// what the child can launch. Windows-only; macOS has no .lnk.
 /// </summary>
 static string? ResolveShortcutTarget(string shortcutPath)
 {

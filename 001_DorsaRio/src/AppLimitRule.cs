@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace DorsaRio;
 
 /// <summary>
-/// A limit applied to a bounded set of applications (R32). Unlike
+/// A limit applied to a bounded set of applications. Unlike
 /// <see cref="UsageBudgetRule"/> it does not count the whole day: only time
 /// spent in the named applications counts against it, and every other
 /// application keeps working.
@@ -12,28 +12,28 @@ public class AppLimitRule
 {
     /// <summary>
     /// The owning rule's identity, so an active limit can be named in the status
-    /// read-back (R7.1) exactly like a budget rule can.
+    /// read-back exactly like a budget rule can.
     /// </summary>
     public string RuleId { get; set; } = "";
 
     public AppLimitMode Mode { get; set; }
 
     /// <summary>
-    /// AppIds the limit covers (R32.1). Never empty once parsed: an unmentioned
+    /// AppIds the limit covers. Never empty once parsed: an unmentioned
     /// application is unrestricted by construction, not by table.
     /// </summary>
     public HashSet<string> Apps { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Budget, in minutes, for a Daily limit (R32.1). Zero under Daily refuses
-    /// the application outright, exactly as a zero UsageBudgetRule limit does
-    /// (R2.4). Ignored under Block.
+    /// Budget, in minutes, for a Daily limit. Zero under Daily refuses
+    /// the application outright, exactly as a zero UsageBudgetRule limit does.
+    /// Ignored under Block.
     /// </summary>
     public int Minutes { get; set; }
 
     /// <summary>
-    /// Parses one instruction rule, or null when it is not a valid app limit
-    /// (R32.1). A malformed rule imposes nothing rather than a default minutes
+    /// Parses one instruction rule, or null when it is not a valid app limit.
+    /// A malformed rule imposes nothing rather than a default minutes
     /// value, which would let a rule quietly block an application from
     /// the absent <c>minutes</c>.
     /// </summary>
@@ -94,7 +94,7 @@ public class AppLimitRule
         }
         catch
         {
-            // The value is a JSON STRING the parent wrote (R25.2); a malformed
+            // The value is a JSON STRING the parent wrote; a malformed
             // one is discarded rather than allowed to take the Guard tick down.
             return null;
         }

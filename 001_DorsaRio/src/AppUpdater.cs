@@ -25,17 +25,17 @@ public sealed class AppUpdateInfo
 /// <summary>
 /// Client-side self-update: ask the Portal for a newer build, download it over
 /// TLS, verify SHA-256 AND Authenticode, then launch the (UAC-elevated) setup
-/// installer once the Guard is disarmed (R33, FR-15).
+/// installer once the Guard is disarmed.
 ///
 /// Security: the build still reaches the child's computer over the public
 /// internet, so BOTH independent checks must pass before anything runs
-/// (defence in depth, R33.2):
+/// (defence in depth):
 ///   1. SHA-256 over the downloaded MSI, compared against the value the Portal
 ///      reported (proves integrity of the file the Portal described);
 ///   2. Authenticode verification via WinVerifyTrust (WINTRUST_ACTION_GENERIC_VERIFY_V2),
 ///      then read the signer certificate subject and check its CN is the
 ///      expected publisher — proves origin.
-/// Either failing discards the file and no installer is started (R33.4).
+/// Either failing discards the file and no installer is started.
 /// </summary>
 public static class AppUpdater
 {
@@ -99,7 +99,7 @@ public static class AppUpdater
     /// runs: integrity (SHA-256) over our own TLS-fetched copy, and origin
     /// (Authenticode via WinVerifyTrust + signer CN in the subject). Returns the
     /// local file path, or null if ANY check failed (the caller must not execute
-    /// an unverified file — R33.2/R33.4).
+    /// an unverified file).
     /// </summary>
     public static async Task<string?> DownloadAndVerifyAsync(
         AppUpdateInfo info,
@@ -120,7 +120,7 @@ public static class AppUpdater
                 await stream.CopyToAsync(fs).ConfigureAwait(false);
             }
 
-            // ── Check 1: SHA-256 integrity, over OUR copy (R33.2) ─────────
+            // ── Check 1: SHA-256 integrity, over OUR copy ─────────
             string actual;
             using (var sha = SHA256.Create())
             using (var fs2 = File.OpenRead(file))
@@ -193,13 +193,13 @@ public static class AppUpdater
         [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID,
         ref WINTRUST_DATA pWVTData);
 
-    /// <summary>Expected signer CN of the publisher (R33.2).</summary>
+    /// <summary>Expected signer CN of the publisher.</summary>
     const string ExpectedPublisherCn = "MIVOTIX";
 
     /// <summary>
     /// Thin wrapper over WinVerifyTrust returning 0 on success. On non-zero the
-    /// caller treats the file as UNTRUSTED and the installer is NEVER started
-    /// (R33.4). Also verifies the signer subject carries the expected publisher CN.
+    /// caller treats the file as UNTRUSTED and the installer is NEVER started.
+    /// Also verifies the signer subject carries the expected publisher CN.
     /// </summary>
     static bool VerifyAuthenticode(string file, Action<string>? log)
     {
@@ -315,7 +315,7 @@ public static class AppUpdater
 
     /// <summary>
     /// True when the version string is exactly a MAJOR.MINOR.PATCH triple of
-    /// digits; anything else, suffixes included, is rejected (R33.1).
+    /// digits; anything else, suffixes included, is rejected.
     /// </summary>
     static bool IsSafeVersion(string v) =>
         Regex.IsMatch(v, @"^\d+\.\d+\.\d+$");

@@ -2,7 +2,7 @@ namespace DorsaRio;
 
 /// <summary>
 /// One day of observed foreground time for one program, as reported to the
-/// portal (R32.6, R31.6).
+/// portal.
 /// </summary>
 public class AppUsageReportRecord
 {
@@ -13,7 +13,7 @@ public class AppUsageReportRecord
 
 /// <summary>
 /// Counts observed foreground time per application per local day, in the
-/// Guard's own clock (R32.6). It measures what the Guard saw in front while
+/// Guard's own clock. It measures what the Guard saw in front while
 /// it was running, and says nothing about whether the child was watching.
 /// </summary>
 public static class AppUsageTracker
@@ -25,7 +25,7 @@ public static class AppUsageTracker
 
     /// <summary>
     /// Adds <paramref name="elapsedMinutes"/> of foreground time to the
-    /// application in front right now (R32.6). Called once per Guard tick,
+    /// application in front right now. Called once per Guard tick,
     /// like UsageTracker.Tick — it is the same signal, attributed per program.
     /// Nothing is counted when no application is in front or the tick covers no
     /// time, so a gap in the Guard records nothing rather than inventing use.
@@ -58,7 +58,7 @@ public static class AppUsageTracker
 
     /// <summary>
     /// Today's per-application counts, keyed by AppId, for the Guard's own
-    /// launch-time decision (R32.5). An empty dictionary is the honest answer
+    /// launch-time decision. An empty dictionary is the honest answer
     /// when nothing has been observed, so the caller never has to special-case
     /// a missing entry.
     /// </summary>
@@ -78,7 +78,7 @@ public static class AppUsageTracker
     }
 
     /// <summary>
-    /// The records for the periodic report (R32.6): days no older than
+    /// The records for the periodic report: days no older than
     /// <see cref="RetainDays"/> days with some use, at most
     /// <paramref name="maxRecords"/> of them.
     /// </summary>
@@ -119,8 +119,8 @@ public static class AppUsageTracker
 
     /// <summary>
     /// Drops days outside the trend window and applications with nothing left
-    /// to say (R32.6), so the stored trend stays inside the window it is sold
-    /// as and never ages past it (R30.4).
+    /// to say, so the stored trend stays inside the window it is sold
+    /// as and never ages past it.
     /// </summary>
     public static void Prune(DorsaRioState state, DateTime nowLocal)
     {
