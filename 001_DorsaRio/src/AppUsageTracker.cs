@@ -89,7 +89,7 @@ public static class AppUsageTracker
 
         // Cutoff is an inclusive date string; this relies on FormatDate sorting ordinally in date
         // order.
-        string cutoff = UsageTracker.FormatDate(nowLocal.Date.AddDays(-(RetainDays)));
+        string cutoff = UsageTracker.FormatDate(nowLocal.Date.AddDays(-RetainDays));
 
         foreach (var app in state.AppUsageMinutes)
         {
@@ -128,7 +128,7 @@ public static class AppUsageTracker
 
         // Same boundary as UsageTracker.Prune: a trend is always "the last N
         // days"; what falls outside it is discarded rather than left to age.
-        string cutoff = UsageTracker.FormatDate(nowLocal.Date.AddDays(-(RetainDays)));
+        string cutoff = UsageTracker.FormatDate(nowLocal.Date.AddDays(-RetainDays));
 
         var emptyApps = new List<string>();
 

@@ -239,7 +239,7 @@ public static class DecisionEngine
         if (state.GrantedMinutes == null) return;
         // Keys are compared as strings, so this relies on FormatDate producing text that sorts in
         // date order. A key exactly 7 days old equals the cutoff and is kept.
-        var cutoff = UsageTracker.FormatDate(nowLocal.Date.AddDays(-7));
+        var cutoff = UsageTracker.FormatDate(nowLocal.Date.AddDays(-AppUsageTracker.RetainDays));
         var emptyKeys = new List<string>();
         foreach (var ruleKv in state.GrantedMinutes)
         {

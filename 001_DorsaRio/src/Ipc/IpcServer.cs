@@ -57,10 +57,9 @@ public sealed class IpcServer
                 continue;
             }
 
-            var serverRef = server;
             // Fire-and-forget: the handler owns and disposes the stream, and its own catch keeps
             // faults from going unobserved.
-            _ = Task.Run(() => HandleConnectionAsync(serverRef), ct);
+            _ = Task.Run(() => HandleConnectionAsync(server), ct);
         }
     }
 
